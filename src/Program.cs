@@ -77,7 +77,7 @@ internal sealed class Backend : IDisposable {
     process.EnableRaisingEvents = true;
     process.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) {
       int port;
-      if (e.Data != null && e.Data.StartsWith("MINOTIA_READY:") && int.TryParse(e.Data.Substring(10), out port) && port > 0 && port < 65536)
+      if (e.Data != null && e.Data.StartsWith("MINOTIA_READY:") && int.TryParse(e.Data.Substring(14), out port) && port > 0 && port < 65536)
         ready.TrySetResult("http://127.0.0.1:" + port + "/");
     };
     // Stderr is still drained so the child cannot block on a full pipe.
