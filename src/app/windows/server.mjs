@@ -30,8 +30,7 @@ const server = createServer((request, response) => {
   request.on('end', () => {
     let changes;
     try { changes = JSON.parse(body); merge(changes); } catch { return send(400, 'text/plain', 'expected a JSON object'); }
-    const { state: connection, ...saved } = state;
-    writeFileSync(statePath, JSON.stringify(saved));
+    writeFileSync(statePath, JSON.stringify({ ...state, state: undefined }));
     log(`changed ${JSON.stringify(changes)}`);
     send(200, 'application/json', JSON.stringify(state));
   });
