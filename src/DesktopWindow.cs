@@ -162,10 +162,10 @@ sealed class DesktopWindow : Form
             if (IsDisposed) return;
             browser.CoreWebView2.WebMessageReceived += OnWebMessage;
 
-            var trusted = browser.CoreWebView2.Settings;
-            trusted.AreDevToolsEnabled = false; trusted.AreDefaultContextMenusEnabled = false;
-            trusted.IsPasswordAutosaveEnabled = false; trusted.IsGeneralAutofillEnabled = false;
-            trusted.AreHostObjectsAllowed = false;
+            var settings = browser.CoreWebView2.Settings;
+            settings.AreDevToolsEnabled = false; settings.AreDefaultContextMenusEnabled = false;
+            settings.IsPasswordAutosaveEnabled = false; settings.IsGeneralAutofillEnabled = false;
+            settings.AreHostObjectsAllowed = false;
             browser.CoreWebView2.NavigationStarting += (s, e) =>
             {
                 Uri next; Uri expected = new Uri(url);

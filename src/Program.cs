@@ -31,10 +31,10 @@ internal static class Program {
     if (args.Length == 1 && args[0] == "--self-test") {
       using (var backend = new Backend()) {
         try {
-          string webView = CoreWebView2Environment.GetAvailableBrowserVersionString();
+          string webViewVersion = CoreWebView2Environment.GetAvailableBrowserVersionString();
           string url = backend.Start().GetAwaiter().GetResult();
           using (var client = new WebClient()) if (!client.DownloadString(url + "healthz").Contains("up")) throw new Exception("Backend not ready");
-          File.WriteAllText(Path.Combine(DataDir, "self-test.txt"), "PASS\r\nWebView2: " + webView + "\r\nBackend ready on loopback.\r\nNative VPN: unsupported.\r\n");
+          File.WriteAllText(Path.Combine(DataDir, "self-test.txt"), "PASS\r\nWebView2: " + webViewVersion + "\r\nBackend ready on loopback.\r\nNative VPN: unsupported.\r\n");
           Environment.ExitCode = 0;
         } catch (Exception exception) {
           File.WriteAllText(Path.Combine(DataDir, "self-test.txt"), "FAIL: " + exception);
